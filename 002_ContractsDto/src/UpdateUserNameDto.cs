@@ -1,0 +1,10 @@
+namespace Contracts.Dto
+{
+    /// <summary>
+    /// Requested new display name.
+    /// </summary>
+    public class UpdateUserNameDto
+    {
+        public string NewName { get; set; } = string.Empty;
+    }
+}

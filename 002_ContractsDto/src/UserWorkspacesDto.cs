@@ -1,0 +1,10 @@
+namespace Contracts.Dto
+{
+    /// <summary>
+    /// Workspaces the user can access.
+    /// </summary>
+    public class UserWorkspacesDto
+    {
+        public List<WorkspaceDto> Workspaces { get; set; } = new List<WorkspaceDto>();
+    }
+}

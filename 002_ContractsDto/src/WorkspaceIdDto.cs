@@ -1,0 +1,10 @@
+namespace Contracts.Dto
+{
+    /// <summary>
+    /// Workspace id on its own.
+    /// </summary>
+    public class WorkspaceIdDto
+    {
+        public Guid WorkspaceId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum SemanticClassReadOperationType
+{
+    /// <summary>
+    /// GetOverview is zero and is the default when no operation is set.
+    /// </summary>
+    GetOverview,
+    GetMethods
+}

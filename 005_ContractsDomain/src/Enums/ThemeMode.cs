@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum ThemeMode
+{
+    /// <summary>
+    /// Dark is zero, so an unset theme mode means Dark.
+    /// </summary>
+    Dark,
+    Light
+}

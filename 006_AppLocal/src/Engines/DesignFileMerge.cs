@@ -1,0 +1,9 @@
+using System.Collections.Immutable;
+using DiffPlex;
+
+namespace App.Local.Engines;
+
+/// <summary>
+/// Outcome of merging a single file, with the merged content when one was produced.
+/// </summary>
+public sealed record DesignFileMerge(string Path, DesignMergeOutcome Outcome, string? MergedContent);

@@ -1,0 +1,3 @@
+namespace App.Local.Managers;
+
+public partial class LocalProjectManager;
