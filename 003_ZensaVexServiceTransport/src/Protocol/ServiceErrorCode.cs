@@ -11,5 +11,8 @@ public enum ServiceErrorCode
     NotFound = 404,
     Conflict = 409,
     Internal = 500,
-    Unavailable = 503
+    Unavailable = 503,
+    InvalidArgument = InvalidRequest,
+    PermissionDenied = Forbidden,
+    ServiceUnavailable = Unavailable
 }

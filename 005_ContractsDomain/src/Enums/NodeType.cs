@@ -14,5 +14,6 @@ public enum NodeType
     Engine,
     Accessor,
     Utility,
-    Component
+    Component,
+    Directory
 }

@@ -6,5 +6,6 @@ public enum PackageEcosystem
     /// Npm is zero and is therefore the default ecosystem when unset.
     /// </summary>
     Npm,
-    Nuget
+    Nuget,
+    NuGet = Nuget
 }

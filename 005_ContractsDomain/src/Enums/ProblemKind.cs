@@ -18,5 +18,9 @@ public enum ProblemKind
 
     /// <summary>Guidance on a manual / ambiguous in-app process the user has to
     /// step through (e.g. sign-up confirmation emails).</summary>
-    Process
+    Process,
+    BackendRuntimeError,
+    BuildError = Build,
+    RuntimeError = Runtime,
+    SetupRequired = Setup
 }

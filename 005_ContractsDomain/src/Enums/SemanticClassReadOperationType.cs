@@ -6,5 +6,7 @@ public enum SemanticClassReadOperationType
     /// GetOverview is zero and is the default when no operation is set.
     /// </summary>
     GetOverview,
-    GetMethods
+    GetMethods,
+    Class = GetOverview,
+    ClassMethods = GetMethods
 }

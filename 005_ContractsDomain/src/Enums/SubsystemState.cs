@@ -13,5 +13,6 @@ public enum SubsystemState
     Starting,
     Running,
     Error,
-    Stopped
+    Stopped,
+    Unset = Idle
 }

@@ -10,5 +10,8 @@ public enum TaskStatus
     MergeBlocked,
     Complete,
     InReview,
-    NeedsChanges
+    NeedsChanges,
+    Draft,
+    InDevelopment = InProgress,
+    Completed = Complete
 }

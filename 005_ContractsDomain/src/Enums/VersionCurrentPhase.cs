@@ -9,5 +9,8 @@ public enum VersionCurrentPhase
     Mockups,
     PlanTasks,
     ImplementTasks,
-    Deploy
+    Deploy,
+    IntakeActive,
+    WaitingForIntakeCompleteness,
+    ImplementationPhase = ImplementTasks
 }

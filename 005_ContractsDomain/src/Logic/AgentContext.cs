@@ -6,7 +6,7 @@ namespace Contracts.Domain.Logic;
 public class AgentContext
 {
     public DirectoryNode? DirectoryNode { get; set; }
-    public SystemContext? SystemContext { get; set; }
+    public Database.SystemContext? SystemContext { get; set; }
 
     public Dictionary<string, string> Metadata { get; set; } = new();
     public List<TaskAttachment> TaskAttachments { get; set; } = new();

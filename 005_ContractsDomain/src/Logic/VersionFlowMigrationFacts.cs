@@ -7,7 +7,7 @@ namespace Contracts.Domain.Logic;
 public sealed class VersionFlowMigrationFacts
 {
     public required Project Project { get; init; }
-    public required SystemContext Context { get; init; }
+    public required Database.SystemContext Context { get; init; }
     public IReadOnlyList<ProjectVersion> ExistingVersions { get; init; } = [];
     public Guid? CallerUserId { get; init; }
     public IReadOnlyList<string> MainCommits { get; init; } = [];

@@ -328,6 +328,7 @@ namespace Contracts.Dto
     {
         public ConfigDiffOperation Operation { get; set; }
         public ConfigItemDto Value { get; set; } = new ConfigItemDto();
+        public string? Description { get; set; }
     }
 
     public class ConfigValueDto
@@ -666,5 +667,7 @@ namespace Contracts.Dto
         public string? Name { get; set; }
         public List<FileTreeFileDto> Files { get; set; } = [];
         public List<FileTreeDirectoryDto> Subdirectories { get; set; } = [];
+        [JsonIgnore]
+        public List<FileTreeDirectoryDto> SubDirectories => Subdirectories;
     }
 }

@@ -1,0 +1,3 @@
+namespace Contracts.Domain.Database.CoreContext
+{
+}

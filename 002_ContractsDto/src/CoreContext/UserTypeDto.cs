@@ -1,0 +1,5 @@
+namespace Contracts.Dto.CoreContext;
+
+public class UserTypeDto
+{
+}

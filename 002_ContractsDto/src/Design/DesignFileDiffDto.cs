@@ -1,0 +1,5 @@
+namespace Contracts.Dto.Design;
+
+public class DesignFileDiffDto
+{
+}

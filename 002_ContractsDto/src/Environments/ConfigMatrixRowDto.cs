@@ -1,0 +1,5 @@
+namespace Contracts.Dto.Environments;
+
+public class ConfigMatrixRowDto
+{
+}

@@ -1,0 +1,6 @@
+namespace Contracts.Dto.Environments;
+
+public class GiteaWorkflowStatusDto
+{
+    public string? Status { get; set; }
+}

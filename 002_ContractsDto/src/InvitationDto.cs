@@ -1,0 +1,5 @@
+namespace Contracts.Dto;
+
+public class InvitationDto
+{
+}

@@ -1,0 +1,6 @@
+namespace Contracts.Dto;
+
+public class ProjectFlavorDto
+{
+    public bool IsDesktopElectron { get; set; }
+}

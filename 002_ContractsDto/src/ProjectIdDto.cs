@@ -1,0 +1,6 @@
+namespace Contracts.Dto;
+
+public class ProjectIdDto
+{
+    public Guid ProjectId { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Contracts.Dto.Tasks;
+
+public class WorkflowToPlanDto
+{
+}

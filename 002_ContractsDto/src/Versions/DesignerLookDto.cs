@@ -1,0 +1,5 @@
+namespace Contracts.Dto.Versions;
+
+public class DesignerLookDto
+{
+}

@@ -1,0 +1,5 @@
+namespace Contracts.Domain.Database.ChatMessages;
+
+public class BaseMessage
+{
+}

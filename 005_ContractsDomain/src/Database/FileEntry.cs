@@ -1,0 +1,7 @@
+namespace Contracts.Domain.Database;
+
+public class FileEntry
+{
+    public string Name { get; set; } = string.Empty;
+    public string RelativePath { get; set; } = string.Empty;
+}

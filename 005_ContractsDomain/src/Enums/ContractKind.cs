@@ -1,0 +1,6 @@
+namespace Contracts.Domain.Enums;
+
+public enum ContractKind
+{
+    Dto
+}

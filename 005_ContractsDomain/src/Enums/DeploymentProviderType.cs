@@ -1,0 +1,9 @@
+namespace Contracts.Domain.Enums;
+
+public enum DeploymentProviderType
+{
+    Azure,
+    AzureAppService,
+    TeamSetup,
+    ZensaVexCloud
+}

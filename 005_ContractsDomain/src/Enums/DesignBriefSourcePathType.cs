@@ -1,0 +1,5 @@
+namespace Contracts.Domain.Enums;
+
+public enum DesignBriefSourcePathType
+{
+}

@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum DesignMergeOutcome
+{
+    Built,
+    Remaining,
+    Conflict,
+    Accepted,
+    Merged
+}

@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum DiffType
+{
+    Added,
+    Deleted,
+    Modified,
+    Renamed,
+    NoChanges
+}

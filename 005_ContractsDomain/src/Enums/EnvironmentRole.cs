@@ -1,0 +1,9 @@
+namespace Contracts.Domain.Enums;
+
+public enum EnvironmentRole
+{
+    Development,
+    Preview,
+    Prod,
+    Dev = Development
+}

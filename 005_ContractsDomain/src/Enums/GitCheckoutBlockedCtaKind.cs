@@ -1,0 +1,8 @@
+namespace Contracts.Domain.Enums;
+
+public enum GitCheckoutBlockedCtaKind
+{
+    TaskRun,
+    OpenRelatedTaskKeepSubmitting,
+    TakeMyConflictedWork
+}

@@ -1,0 +1,11 @@
+namespace Contracts.Domain.Enums;
+
+public enum GitFailureKind
+{
+    Conflicts,
+    FilesInUse,
+    GiteaAccountAuthentication,
+    RebaseInProgress,
+    RemoteOrAuthentication,
+    UntrackedBlocksOperation
+}

@@ -1,0 +1,9 @@
+namespace Contracts.Domain.Enums;
+
+public enum LanguagePreference
+{
+    English,
+    EsMx,
+    ZhTw,
+    ZhCn
+}

@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum LocalGitOperationResultKind
+{
+    Completed,
+    HandledFailure,
+    ConflictRequiresEngineerWork,
+    Conflict = ConflictRequiresEngineerWork,
+    GiteaConflict = ConflictRequiresEngineerWork
+}

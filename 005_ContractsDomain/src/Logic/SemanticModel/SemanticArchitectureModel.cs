@@ -1,0 +1,5 @@
+namespace Contracts.Domain.Logic.SemanticModel;
+
+public class SemanticArchitectureModel
+{
+}

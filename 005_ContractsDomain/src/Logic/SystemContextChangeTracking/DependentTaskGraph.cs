@@ -1,0 +1,3 @@
+namespace Contracts.Domain.Logic.SystemContextChangeTracking;
+
+public record DependentTaskGraph;
