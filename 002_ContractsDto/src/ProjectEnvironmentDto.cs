@@ -33,4 +33,6 @@ public class ProjectEnvironmentDto
     public string? ZensaVexCloudRegion { get; set; }
     public string? ZensaVexCloudMachineIpV4 { get; set; }
     public string? ZensaVexCloudDomainName { get; set; }
+    public string? PrimaryCustomDomain { get; set; }
+    public bool PrimaryCustomDomainDnsVerified { get; set; }
 }

@@ -3,7 +3,7 @@ namespace Contracts.Domain.Enums;
 public enum DeploymentProviderType
 {
     Azure,
-    AzureAppService,
     TeamSetup,
-    ZensaVexCloud
+    ZensaVexCloud,
+    AzureAppService = Azure
 }

@@ -7,5 +7,6 @@ public enum GitFailureKind
     GiteaAccountAuthentication,
     RebaseInProgress,
     RemoteOrAuthentication,
-    UntrackedBlocksOperation
+    UntrackedBlocksOperation,
+    Unknown
 }

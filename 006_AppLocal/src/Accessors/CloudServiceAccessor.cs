@@ -70,7 +70,8 @@ public class CloudServiceAccessor
         string methodName,
         object requestPayload,
         bool longRunning = false,
-        bool skipLogging = false)
+        bool skipLogging = false,
+        bool considerResponseIsEmptyAnError = true)
     {
         var localizer = await _localizerFactory.CreateAsync();
         // A step carrying a ProvisioningOperationId is streaming its own progress into the live
@@ -155,7 +156,7 @@ public class CloudServiceAccessor
 
         // A body of the literal JSON null deserializes to null without throwing, so it is treated
         // as a parse failure rather than returned to the caller.
-        if (result == null)
+        if (result == null && considerResponseIsEmptyAnError)
         {
             _logger.LogError("[CloudServiceAccessor] Could not parse cloud API response: Manager={Manager}, Method={Method}, RawJson={Json}",
                 managerName, methodName, skipLogging ? "[redacted]" : content);

@@ -23,13 +23,13 @@ namespace App.Local.Accessors;
 public class LocalSupabaseApiAccessor
 {
     private readonly IHttpClientFactory _httpClientFactory;
-    private const string BaseUrl = "https://api.supabase.com";
+    private readonly string BaseUrl;
     private readonly string _clientId;
     private readonly LocalizerFactory _localizerFactory;
     private readonly ILogger<LocalSupabaseApiAccessor> _logger;
 
     public const string StudioSecretKeyName = "zensavex_studio";
-    private const string SupabaseManagementBaseUrl = "https://api.supabase.com";
+    private string SupabaseManagementBaseUrl => BaseUrl;
 
     /// <summary>
     /// This applies once a project reports an active status, before WaitForProjectToBeReady
@@ -42,6 +42,7 @@ public class LocalSupabaseApiAccessor
     {
         _httpClientFactory = httpClientFactory;
         _clientId = appConfig.SupabaseAppClientId;
+        BaseUrl = appConfig.SupabaseApiUrl.TrimEnd('/');
         _localizerFactory = localizerFactory;
         _logger = logger;
     }

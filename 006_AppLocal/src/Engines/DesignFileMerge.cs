@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using DiffPlex;
+using Contracts.Domain.Enums;
 
 namespace App.Local.Engines;
 

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
+using Contracts.Domain.Enums;
 
 namespace App.Local.Engines;
 

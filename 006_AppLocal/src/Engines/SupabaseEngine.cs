@@ -61,9 +61,9 @@ public class SupabaseEngine
         var createRes = await _supabaseAccessor.CreateProjectAsync(
             projectName: args.ProjectName + "-" + args.Environment,
             databasePassword: args.DatabasePassword,
-            organizationId: args.OrganizationId,
+            organizationSlug: args.OrganizationId,
             region: args.Region,
-            pat: tokens.Pat
+            userToken: tokens.Pat
         );
 
         // Nothing is waited on or read until creation has succeeded, so a failed create never

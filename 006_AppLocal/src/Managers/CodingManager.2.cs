@@ -378,7 +378,7 @@ public partial class CodingManager : IManagerService
                         break;
                     }
                     case BatchedRepoFsOperation.EditFile:
-                    case BatchedRepoFsOperation.ReplaceWholeFile:
+                    case BatchedRepoFsOperation.ReplaceFile:
                     {
                         if (string.IsNullOrWhiteSpace(args.FilePath))
                             throw new InvalidOperationException("Edit/Replace requires filePath.");

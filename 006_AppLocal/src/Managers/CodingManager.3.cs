@@ -69,6 +69,23 @@ namespace App.Local.Managers
             // case-insensitively, so paths differing only in case count as one path.
             var plannedFileExists = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             var plannedDirExists = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+            // The per-batch helpers below run on the BatchedRepoFsState of CodingManager.9.cs.
+            var state = new BatchedRepoFsState
+            {
+                owner = this,
+                t = t,
+                projectRoot = projectRoot,
+                projectRootFull = projectRootFull,
+                plannedFileExists = plannedFileExists,
+                plannedDirExists = plannedDirExists,
+                response = response
+            };
+            string ResolveProjectRelativePath(string? relativePath) => state.ResolveRepoPath(relativePath!);
+            bool PlannedFileExists(string fullPath) => state.PlannedFileExists(fullPath);
+            bool PlannedDirectoryExists(string fullPath) => state.PlannedDirExists(fullPath);
+            void SetPlannedFileExists(string fullPath, bool exists) => state.SetPlannedFileExists(fullPath, exists);
+            void SetPlannedDirectoryExists(string fullPath, bool exists) => state.SetPlannedDirExists(fullPath, exists);
+            void ValidateConflictCaseId(string? relativePath) => EnsureNoLetterCaseConflict(projectRootFull, relativePath);
 
             try
             {
@@ -253,6 +270,14 @@ namespace App.Local.Managers
             // whole batch succeeds, so a rolled-back batch regenerates nothing.
             var regenRequests = new List<(int Index, BatchedRepoFsOperation Operation, string FilePathRelative, HashSet<string> ManagerMethodNames)>();
             var codegenWorkspaceReady = false;
+            state.regenRequests = regenRequests;
+            state.undoStack = undoStack;
+            state.codegenWorkspaceReady = codegenWorkspaceReady;
+            void QueueRegenerationForPath(int index, BatchedRepoFsOperation operation, string relativePath)
+                => state.QueueRegen(index, operation, relativePath);
+            // A deleted manager file is read for its class names while it still exists.
+            Task QueueRegenerationForDeletedFileAsync(int index, BatchedRepoFsOperation operation, string relativePath)
+                => state.QueueRegenWithManagersAsync(index, operation, relativePath);
 
             var tempRoot = Path.Combine(Path.GetTempPath(), "rIDE", "repo-fs-batch", Guid.NewGuid().ToString("N"));
             // The temp root holds the backups that undo restores from, so it must outlive every

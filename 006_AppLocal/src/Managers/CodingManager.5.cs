@@ -27,6 +27,22 @@ namespace App.Local.Managers
             {
                 var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
 
+                // Methods named MethodName declared on the class; a MethodSignature such as
+                // "Save(string, int)" narrows overloads through the engine's selector match.
+                async Task<List<(Document, MethodDeclarationSyntax, IMethodSymbol)>> FindMethodCandidatesInClassAsync(
+                    INamedTypeSymbol classSymbol, string methodName, string? methodSignature)
+                {
+                    var declared = await FindMethodDeclarationsAsync(solution, classSymbol, methodName).ConfigureAwait(false);
+                    if (string.IsNullOrWhiteSpace(methodSignature))
+                        return declared.Select(d => (d.doc, d.decl, d.symbol)).ToList();
+                    var selector = methodSignature.Contains('(') ? methodName + methodSignature[methodSignature.IndexOf('(')..] : methodName + "(" + methodSignature + ")";
+                    var selected = FindMethodsBySelector(declared.Select(d => d.symbol), selector);
+                    return declared
+                        .Where(d => selected.Contains(d.symbol, SymbolEqualityComparer.Default))
+                        .Select(d => (d.doc, d.decl, d.symbol))
+                        .ToList();
+                }
+
                 // 1) Find class
                 var classCandidates = await FindClassCandidatesAsync(solution, request.ClassName).ConfigureAwait(false);
                 if (classCandidates.Count == 0)
@@ -267,7 +283,7 @@ namespace App.Local.Managers
                         continue;
                     }
 
-                    foreach (var callTarget in EnumerateCallableTargets(cur.Decl, curSemanticModel))
+                    foreach ((SyntaxNode CallSite, IMethodSymbol Target) callTarget in EnumerateCallableTargets(cur.Decl, curSemanticModel))
                     {
                         var callSite = callTarget.CallSite;
                         var target = callTarget.Target;

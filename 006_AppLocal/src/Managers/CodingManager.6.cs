@@ -56,7 +56,7 @@ namespace App.Local.Managers
             // names an interface outright never gets a method filter.
             if (ifaceSymbols.Count == 0)
             {
-                var split = SemanticNavigationEngine.SplitInterfaceSelector(selector);
+                (string Interface, string? Method) split = SemanticNavigationEngine.SplitInterfaceSelector(selector);
                 ifaceName = split.Interface;
                 methodName = split.Method;
 

@@ -39,7 +39,7 @@ public partial class CodingManager : IManagerService
                 var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
                 var compilationCache = _semanticNavigationEngine.GetCompilationCacheSnapshot();
 
-                var matches = await SemanticNavigationEngine.FindClassCandidatesAsync(solution, request.ClassName).ConfigureAwait(false);
+                List<(Document document, TypeDeclarationSyntax typeSyntax, INamedTypeSymbol classSymbol)> matches = await SemanticNavigationEngine.FindClassCandidatesAsync(solution, request.ClassName).ConfigureAwait(false);
                 if (matches.Count == 0)
                 {
                     return new GetReferencesResponseDto
@@ -149,6 +149,37 @@ public partial class CodingManager : IManagerService
                 var decls = new List<(string FilePath, int LineNumber, string Text)>();
                 var declarationBlocks = new List<SemanticCodeBlockDto>();
                 var declarationKeys = new HashSet<(string FilePath, int SpanStart, int SpanLength)>();
+
+                // Adds each source declaration of the symbol once (keyed by file and span): a type
+                // shows its header up to the opening brace, a member its whole declaration.
+                async Task AppendDeclarationBlocksAsync(ISymbol symbol)
+                {
+                    foreach (var syntaxRef in symbol.DeclaringSyntaxReferences)
+                    {
+                        if (decls.Count >= 120) return;
+                        var declDocument = solution.GetDocument(syntaxRef.SyntaxTree);
+                        if (declDocument?.FilePath == null) continue;
+                        var node = await syntaxRef.GetSyntaxAsync().ConfigureAwait(false);
+                        var span = node is TypeDeclarationSyntax typeDecl && typeDecl.OpenBraceToken.Span.End > typeDecl.SpanStart
+                            ? Microsoft.CodeAnalysis.Text.TextSpan.FromBounds(typeDecl.SpanStart, typeDecl.OpenBraceToken.Span.End)
+                            : node.Span;
+                        if (!declarationKeys.Add((declDocument.FilePath, span.Start, span.Length))) continue;
+
+                        var declText = await declDocument.GetTextAsync().ConfigureAwait(false);
+                        var rel = ToRelativePath(declDocument.FilePath);
+                        var startLine = declText.Lines.GetLineFromPosition(span.Start);
+                        decls.Add((rel, startLine.LineNumber + 1, startLine.ToString().Trim()));
+                        declarationBlocks.Add(new SemanticCodeBlockDto
+                        {
+                            Kind = "Declaration",
+                            Symbol = symbol.ToDisplayString(),
+                            FilePath = rel,
+                            StartLine = startLine.LineNumber + 1,
+                            EndLine = declText.Lines.GetLineFromPosition(span.End).LineNumber + 1,
+                            Text = SemanticNavigationEngine.FormatSpanWithLineNumbers(declText, span)
+                        });
+                    }
+                }
 
                 foreach (var symbol in targetSymbols)
                 {

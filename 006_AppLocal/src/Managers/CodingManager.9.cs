@@ -246,8 +246,8 @@ namespace App.Local.Managers
 
         internal static string MapRepoFsOperationToResultKind(BatchedRepoFsOperation op) => op switch
         {
-            BatchedRepoFsOperation.ListDirectory or BatchedRepoFsOperation.ForceCreateEmptyFile => "Add",
-            BatchedRepoFsOperation.ReadFile or BatchedRepoFsOperation.ReadFileLineRange => "Edit",
+            BatchedRepoFsOperation.AddFile or BatchedRepoFsOperation.AddDirectory => "Add",
+            BatchedRepoFsOperation.EditFile or BatchedRepoFsOperation.ReplaceFile => "Edit",
             BatchedRepoFsOperation.DeleteFile or BatchedRepoFsOperation.DeleteDirectory => "Delete",
             BatchedRepoFsOperation.MoveFile or BatchedRepoFsOperation.MoveDirectory => "Move",
             BatchedRepoFsOperation.RenameFile or BatchedRepoFsOperation.RenameDirectory => "Rename",

@@ -46,7 +46,7 @@ namespace App.Local.Managers
             // The project name is reduced to a safe form of at most 50 characters, and this one
             // value serves as the repo slug, the local folder name and the registered project
             // name.
-            var safeProjectName = ProjectNameNormalizer.ToSafeName(dto.ProjectName, 50);
+            var safeProjectName = NameNormalizer.ToSafeName(dto.ProjectName, 50);
             var repoSlug = safeProjectName;
             var projectRoot = ProjectPathHelper.GetProjectRoot(repoSlug);
             // An existing folder at the project root stops creation before any remote repo is
@@ -455,8 +455,8 @@ namespace App.Local.Managers
 
             // The changed SKU on env is saved through the environment update scope before success
             // is returned.
-            await ProjectUpdateScope.ForEnvironmentAsync<OperationResultDto>(project, env.Name, _ => Task.FromResult<OperationResultDto>(
-                OperationResult(true, t.T(Utilities.I18n.LocalStringKey.Project_TierUpdatedInAzure))));
+            await ProjectUpdateScope.ForEnvironmentAsync<OperationResultDto>(project, env.Name, updatedProject =>
+                _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", updatedProject, false, false));
             return OperationResult(true, t.T(Utilities.I18n.LocalStringKey.Project_TierUpdatedInAzure));
         }
 
@@ -509,7 +509,7 @@ namespace App.Local.Managers
                 var keys = await _supabaseEngine.GetSupabaseKeysAsync(
                     _userContextService.UserId!.Value.ToString(),
                     environment.SupabaseProjectRef,
-                    useCache: true);
+                    ensurePublishableKey: true);
                 request.SupabasePublishableKey = keys.PublishableKey;
             }
 

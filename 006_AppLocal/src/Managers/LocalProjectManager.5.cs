@@ -85,7 +85,7 @@ namespace App.Local.Managers
 
                 var provisioningResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<BeginVersionEnvironmentProvisioningResponseDto>(
                     "ProjectManager",
-                    nameof(BeginVersionEnvironmentProvisioningAsync),
+                    "BeginVersionEnvironmentProvisioningAsync",
                     new BeginVersionEnvironmentProvisioningRequestDto
                     {
                         ProjectId = request.ProjectId,
@@ -126,9 +126,9 @@ namespace App.Local.Managers
                     request,
                     operationId,
                     requireRecovery),
-                () => _cloudServiceAccessor.InvokeCloudMethodAsync(
+                () => operationId is null ? Task.CompletedTask : _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     "ProjectManager",
-                    nameof(FinishVersionEnvironmentProvisioningWaitAsync),
+                    "FinishVersionEnvironmentProvisioningWaitAsync",
                     new FinishVersionEnvironmentProvisioningWaitRequestDto
                     {
                         ProjectId = request.ProjectId,

@@ -3,7 +3,6 @@ using App.Local.Engines.CodeChange;
 using App.Local.Engines.EnvironmentProvisioning;
 using App.Local.Engines.Executors;
 using App.Local.Engines.Git;
-using App.Local.Engines.Solution;
 using App.Local.Managers.Shared;
 using App.Local.Models.CodeChange;
 using App.Local.Models.EnvironmentProvisioning;
@@ -50,7 +49,7 @@ namespace App.Local.Managers
 			Guid userId = _userContextService.UserId!.Value;
 
 			ProjectFullDto? project = null;
-			ProvisioningInfoDto? azureProvisioningInfo = null;
+			ProjectProvisioningInfoDto? azureProvisioningInfo = null;
 			string? error = null;
 			// The name is trimmed and written back to the request, so every later lookup and the
 			// engines see the trimmed value. For example, "  Dev 2 " becomes "Dev 2" and passes,

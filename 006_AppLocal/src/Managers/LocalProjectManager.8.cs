@@ -16,7 +16,7 @@ namespace App.Local.Managers
         /// artifact locally (desktop projects) or polls cloud <c>ProjectManager.GetDeploymentStatusAsync</c> until the
         /// workflow reports a terminal result.
         /// </summary>
-        public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeployEnvironmentProgressOverAnnotatedPushAsync(StartDeployEnvironmentLocalRequestDto request)
+        public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeployEnvironmentProgressOverAnnotatedPushAsync(DeployEnvironmentLocalRequestDto request)
         {
             var localizer = await _localizerFactory.CreateAsync();
             var progress = new EnvironmentOperationProgressDto
@@ -150,9 +150,9 @@ namespace App.Local.Managers
 
                             if (!installExit.Success)
                             {
-                                throw new Exception(string.IsNullOrWhiteSpace(installExit.Error)
+                                throw new Exception(string.IsNullOrWhiteSpace(installExit.Stderr)
                                     ? localizer.T(LocalStringKey.Project_FailedToBuildDesktopArtifact)
-                                    : installExit.Error);
+                                    : installExit.Stderr);
                             }
                         }
 
@@ -180,7 +180,7 @@ namespace App.Local.Managers
                         {
                             // Output and error are both kept, blanks dropped, so the step message
                             // carries whatever the npm build printed.
-                            throw new Exception(string.Join("\n", new[] { buildExit.Output, buildExit.Error }
+                            throw new Exception(string.Join("\n", new[] { buildExit.Stdout, buildExit.Stderr }
                                 .Where(static s => !string.IsNullOrWhiteSpace(s))));
                         }
 

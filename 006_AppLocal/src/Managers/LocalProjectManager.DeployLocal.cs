@@ -84,6 +84,16 @@ public partial class LocalProjectManager
         return !string.IsNullOrWhiteSpace(step.ErrorMessage);
     }
 
+    /// <summary>
+    /// A scratch clone of the environment's branch (the deploy branch carries the environment's
+    /// name) from the project's origin, for a desktop build that must not touch the user's working
+    /// tree. The caller disposes it.
+    /// </summary>
+    private Task<LocalGitRepositoryAccessor.DeploymentBuildCheckout> PrepareDeploymentBuildCheckoutAsync(
+        ProjectFullDto project, ProjectEnvironmentDto environment, UserInfoDto userInfo, string projectRoot, string gitPassword)
+        => Task.Run(() => _localGitAccessor.CreateDeploymentBuildCheckout(
+            projectRoot, environment.Name, userInfo.GiteaUserName ?? string.Empty, gitPassword));
+
     internal static bool IsErrorRecoveryStep(EnvironmentOperationStepDto step)
     {
         // A recovery step must have an error and must not yet be completed. The two cleanup checks

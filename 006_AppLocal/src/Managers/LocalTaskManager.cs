@@ -266,11 +266,11 @@ public class LocalTaskManager : IManagerService
             projectRoot,
             targetBranchName,
             workUserDto.GiteaUsername,
-            message: $"task:{plannedTask.Id}:{(isNewBranch ? "start" : "resume")}",
+            stashMarker: $"task:{plannedTask.Id}:{(isNewBranch ? "start" : "resume")}",
             projectId: request.ProjectId,
             baseBranchName: plannedTask.BaseBranchName,
-            threadId: threadId,
-            gitUser: isNewBranch ? "Work Task (start)" : "Work Task (resume)",
+            diagnosticsThreadId: threadId,
+            operationDisplayName: isNewBranch ? "Work Task (start)" : "Work Task (resume)",
             remoteName: "origin");
         if (!openBranch.Success)
         {

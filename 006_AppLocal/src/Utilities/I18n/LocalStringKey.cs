@@ -248,6 +248,9 @@ public enum LocalStringKey
     Project_FailedToFinishSupabaseProjectSetup = 1123,
     Project_EnvironmentAzureNameTaken = 1125,
     Project_DeploymentStartConnectionLost = 1126,
+    // The names the deployment wait reads for the two ends of its budget.
+    Project_DeploymentQueueTimeout = Project_DeploymentStillQueued,
+    Project_DeploymentTimeout = Project_DeploymentStillRunning,
 
     // Process and merge
     Process_NoFreePortsFound = 1200,

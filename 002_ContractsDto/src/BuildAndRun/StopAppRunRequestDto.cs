@@ -1,0 +1,6 @@
+namespace Contracts.Dto.BuildAndRun;
+
+public class StopAppRunRequestDto
+{
+    public string? RunId { get; set; }
+}

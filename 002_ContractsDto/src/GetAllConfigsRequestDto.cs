@@ -1,0 +1,7 @@
+namespace Contracts.Dto;
+
+public class GetAllConfigsRequestDto
+{
+    public Guid ProjectId { get; set; }
+    public string? TaskId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Contracts.Dto;
+
+public class GetSystemContextRequestDto
+{
+    public Guid ProjectId { get; set; }
+}

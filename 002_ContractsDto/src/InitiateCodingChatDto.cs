@@ -1,0 +1,7 @@
+namespace Contracts.Dto;
+
+public class InitiateCodingChatDto
+{
+    public Guid ProjectId { get; set; }
+    public Guid? TaskId { get; set; }
+}

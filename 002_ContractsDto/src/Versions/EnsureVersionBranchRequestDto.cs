@@ -1,0 +1,6 @@
+namespace Contracts.Dto.Versions;
+
+public class EnsureVersionBranchRequestDto
+{
+    public Guid ProjectId { get; set; }
+}

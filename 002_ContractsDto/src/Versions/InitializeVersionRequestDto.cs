@@ -1,0 +1,6 @@
+namespace Contracts.Dto.Versions;
+
+public class InitializeVersionRequestDto
+{
+    public Guid ProjectId { get; set; }
+}

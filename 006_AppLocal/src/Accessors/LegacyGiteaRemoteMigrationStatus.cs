@@ -1,0 +1,9 @@
+namespace App.Local.Accessors;
+
+public enum LegacyGiteaRemoteMigrationStatus
+{
+    Changed,
+    Unchanged,
+    Skipped,
+    Failed
+}

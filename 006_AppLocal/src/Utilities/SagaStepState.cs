@@ -1,0 +1,10 @@
+namespace App.Local.Utilities;
+
+public enum SagaStepState
+{
+    NotStarted,
+    Running,
+    Completed,
+    Failed,
+    Compensated
+}
