@@ -27,14 +27,32 @@ public sealed partial class CloudHandlers
                 return _store.Root["Secrets"]![project["Id"]!.ToString()]?.DeepClone()
                        ?? new JsonObject { ["BackEndEnvVars"] = new JsonObject(), ["FrontEndEnvVars"] = new JsonObject() };
             },
+            ["UserManager.GetUserByIdAsync"] = (p, _) => User(p["UserId"]).DeepClone(),
         };
+        AddTaskMethods();
+        AddCodingMethods();
+        AddProjectMethods();
+        AddEnvironmentMethods();
+        AddIdeationMethods();
+        AddGitMethods();
     }
+
+    // Each area's methods live in a file of their own (CloudHandlers.<Area>.cs) and are added to _methods there.
+    partial void AddTaskMethods();
+    partial void AddCodingMethods();
+    partial void AddProjectMethods();
+    partial void AddEnvironmentMethods();
+    partial void AddIdeationMethods();
+    partial void AddGitMethods();
 
     public JsonNode? Invoke(string name, JsonNode parameter, string userId, bool skipLogging) =>
         _methods.TryGetValue(name, out var method) ? method(parameter, userId) : throw new KeyNotFoundException(name);
 
     private JsonObject Project(JsonNode? id) =>
         _store.Find("Projects", "Id", id?.ToString()) ?? throw new CloudUserException("Project not found.");
+
+    private JsonObject User(JsonNode? id) =>
+        _store.Find("Users", "Id", id?.ToString()) ?? throw new CloudUserException("User not found.");
 
     private static JsonObject Ok(string? message = null) => new() { ["Success"] = true, ["Message"] = message };
 }
