@@ -62,6 +62,9 @@ app.MapPost("/api/invoke", async (HttpContext context) =>
     }
 });
 
+// The other services the stand-in plays (git remotes, Supabase, Azure Resource Manager), each in a file of its own.
+StandInRoutes.Map(app, store);
+
 // What the stand-in holds, for whoever checks a run.
 app.MapGet("/stand-in/state", () => Results.Text(store.Root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "application/json"));
 
