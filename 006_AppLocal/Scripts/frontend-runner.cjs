@@ -9,6 +9,7 @@
 // --ride-run-marker=... only tag the process for App.Local's cleanup and are ignored.
 const path = require('path');
 const { createRequire } = require('module');
+const { toDiagnostic } = require('./diagnostics.cjs');
 const { pathToFileURL } = require('url');
 
 const cwd = process.cwd();
@@ -19,23 +20,6 @@ function emit(obj) {
   process.stdout.write(JSON.stringify(obj) + '\n');
 }
 
-function toDiagnostic(ts, d) {
-  const out = {
-    filePath: null,
-    line: null,
-    column: null,
-    code: 'TS' + d.code,
-    category: ts.DiagnosticCategory[d.category],
-    message: ts.flattenDiagnosticMessageText(d.messageText, '\n'),
-  };
-  if (d.file && typeof d.start === 'number') {
-    const pos = d.file.getLineAndCharacterOfPosition(d.start);
-    out.filePath = path.resolve(d.file.fileName);
-    out.line = pos.line + 1;
-    out.column = pos.character + 1;
-  }
-  return out;
-}
 
 // Emits one diagnostics snapshot per compilation (an empty list when clean), so App.Local can
 // replace the previous set each time.
@@ -73,7 +57,9 @@ function startTypeCheck() {
 }
 
 async function startVite() {
-  const vite = await import(pathToFileURL(projectRequire.resolve('vite')).href);
+  // The CommonJS entry, imported, may expose its members only on `default`.
+  const mod = await import(pathToFileURL(projectRequire.resolve('vite')).href);
+  const vite = mod.createLogger ? mod : mod.default;
   const logger = vite.createLogger();
   const logError = logger.error.bind(logger);
   logger.error = (msg, options) => {

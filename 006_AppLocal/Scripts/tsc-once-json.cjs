@@ -6,27 +6,11 @@
 // as --ride-run-marker=... are ignored.
 const path = require('path');
 const { createRequire } = require('module');
+const { toDiagnostic } = require('./diagnostics.cjs');
 
 const cwd = process.cwd();
 const projectRequire = createRequire(path.join(cwd, 'package.json'));
 
-function toDiagnostic(ts, d) {
-  const out = {
-    filePath: null,
-    line: null,
-    column: null,
-    code: 'TS' + d.code,
-    category: ts.DiagnosticCategory[d.category],
-    message: ts.flattenDiagnosticMessageText(d.messageText, '\n'),
-  };
-  if (d.file && typeof d.start === 'number') {
-    const pos = d.file.getLineAndCharacterOfPosition(d.start);
-    out.filePath = path.resolve(d.file.fileName);
-    out.line = pos.line + 1;
-    out.column = pos.character + 1;
-  }
-  return out;
-}
 
 let ts;
 try {

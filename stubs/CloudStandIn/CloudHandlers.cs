@@ -20,7 +20,13 @@ public sealed partial class CloudHandlers
                 _store.Collection("Invocations").Add(p.DeepClone());
                 return Ok();
             }),
-            ["ProjectManager.GetProjectFull"] = (p, _) => Project(p["ProjectId"]).DeepClone(),
+            ["ProjectManager.GetProjectFull"] = (p, _) =>
+            {
+                var project = Project(p["ProjectId"]).DeepClone().AsObject();
+                // A project created as a desktop one is read back with that flavor.
+                project["Flavor"] ??= new JsonObject { ["IsDesktopElectron"] = project["IsDesktopElectronProject"]?.GetValue<bool>() ?? false };
+                return project;
+            },
             ["ProjectManager.GetSecretsForLocalRunAsync"] = (p, _) =>
             {
                 var project = Project(p["ProjectId"]);

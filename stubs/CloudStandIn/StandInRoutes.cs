@@ -8,9 +8,11 @@ public static partial class StandInRoutes
         MapGit(app, store);
         MapSupabase(app, store);
         MapArm(app, store);
+        MapNuget(app, store);
     }
 
     static partial void MapGit(WebApplication app, CloudStore store);
     static partial void MapSupabase(WebApplication app, CloudStore store);
     static partial void MapArm(WebApplication app, CloudStore store);
+    static partial void MapNuget(WebApplication app, CloudStore store);
 }

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
-using Ride.DependencyBootstrapper;
+using BootstrapperProgram = Ride.DependencyBootstrapper.Program;
 
 namespace Ride.Tests;
 
@@ -52,7 +52,7 @@ public class BootstrapperTests
     }
 
     static Version? Parse(string method, string text) =>
-        (Version?)typeof(Program).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!
+        (Version?)typeof(BootstrapperProgram).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [text]);
 
     [Theory]
@@ -70,8 +70,8 @@ public class BootstrapperTests
     [Fact]
     public void FormatSetupEvent_OmitsBlankDetailAndEscapesText()
     {
-        Assert.Equal("{\"step\":\"node\",\"state\":\"ready\"}", Program.FormatSetupEvent("node", "ready", " "));
-        var withDetail = JsonDocument.Parse(Program.FormatSetupEvent("git", "failed", "bad \"quote\"\n")).RootElement;
+        Assert.Equal("{\"step\":\"node\",\"state\":\"ready\"}", BootstrapperProgram.FormatSetupEvent("node", "ready", " "));
+        var withDetail = JsonDocument.Parse(BootstrapperProgram.FormatSetupEvent("git", "failed", "bad \"quote\"\n")).RootElement;
         Assert.Equal("bad \"quote\"\n", withDetail.GetProperty("detail").GetString());
     }
 
@@ -81,6 +81,6 @@ public class BootstrapperTests
     [InlineData("/X", "/x", false)]
     public void UserEnvironmentValueMatches_IsOrdinalOffWindows(string? current, string value, bool expected)
     {
-        Assert.Equal(expected, Program.UserEnvironmentValueMatches(current, value));
+        Assert.Equal(expected, BootstrapperProgram.UserEnvironmentValueMatches(current, value));
     }
 }

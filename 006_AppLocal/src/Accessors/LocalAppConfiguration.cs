@@ -13,6 +13,7 @@ public class LocalAppConfiguration
     public string AzureClientId { get; set; } = string.Empty;
     public string AzureLocation { get; set; } = "westeurope";
     public string SupabaseRegion { get; set; } = "eu-central-1";
+    public int SupabaseHealthySettleSeconds { get; set; } = 60;
     public string NpmRegistryUrl { get; set; } = "https://registry.npmjs.org";
     public string NugetSearchUrl { get; set; } = "https://azuresearch-usnc.nuget.org/query";
 }

@@ -43,6 +43,7 @@ public class LocalSupabaseApiAccessor
         _httpClientFactory = httpClientFactory;
         _clientId = appConfig.SupabaseAppClientId;
         BaseUrl = appConfig.SupabaseApiUrl.TrimEnd('/');
+        HealthySettleDelay = TimeSpan.FromSeconds(appConfig.SupabaseHealthySettleSeconds);
         _localizerFactory = localizerFactory;
         _logger = logger;
     }

@@ -358,7 +358,8 @@ public class PackageManagementEngine
         }
         // Saving through XDocument may reformat the file. Reading it back shows the caller the
         // exact text on disk.
-        doc.Save(csprojPath);
+        // Written as text so a project file that had no XML declaration (or byte order mark) does not gain one.
+        File.WriteAllText(csprojPath, (doc.Declaration is null ? string.Empty : doc.Declaration + "\n") + doc + "\n");
         // Read file as text after
         var afterText = File.ReadAllText(csprojPath);
 
@@ -666,7 +667,8 @@ public class PackageManagementEngine
         }
 
         // Serialize back to package.json with pretty formatting
-        var serializeOptions = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
+        // Relaxed escaping keeps characters such as "&&" in scripts as written, not as \u0026.
+        var serializeOptions = new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         var newPkgJson = rootObject.ToJsonString(serializeOptions);
         await File.WriteAllTextAsync(packageJsonPath, newPkgJson);
 

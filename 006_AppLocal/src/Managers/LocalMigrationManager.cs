@@ -1143,8 +1143,9 @@ namespace App.Local.Managers
             {
                 // The dictionary is rebuilt for each environment, starting from the project-level
                 // values. Environment values then override them by name, so one environment's
-                // values never carry over to the next.
-                var configValuesDict = project.ConfigValues.Select(ConfigValueDto => ConfigValueDto.ToEntity()).ToDictionary(cv => cv.Name, cv => cv);
+                // values never carry over to the next. Step 1 keeps one entry per name and type, so a
+                // name may appear twice (VITE_API_URL from .env and as a constant); the later one wins.
+                var configValuesDict = project.ConfigValues.Select(ConfigValueDto => ConfigValueDto.ToEntity()).GroupBy(cv => cv.Name).ToDictionary(g => g.Key, g => g.Last());
 
                 // Add environment-specific config values
                 foreach (var ConfigValueDto in environment.ConfigValues.Select(ConfigValueDto => ConfigValueDto.ToEntity()))

@@ -28,6 +28,9 @@ public sealed class LocalStack : IAsyncLifetime
     /// <summary>Extra settings for App.Local, as command-line configuration (key=value).</summary>
     public Dictionary<string, string> LocalSettings { get; } = new();
 
+    /// <summary>Extra settings for the cloud stand-in (e.g. CloudStandIn:SeedFile), as command-line configuration.</summary>
+    public Dictionary<string, string> CloudSettings { get; } = new();
+
     public async Task InitializeAsync()
     {
         var node = Which("node");
@@ -36,16 +39,31 @@ public sealed class LocalStack : IAsyncLifetime
             var version = Run(node, "--version").Trim();
             var bin = Directory.CreateDirectory(Path.Combine(Home, "Tools", "node", "node-" + version, "bin")).FullName;
             File.CreateSymbolicLink(Path.Combine(bin, "node"), node);
+            // The bundled layout has npm and npx beside node (App.Local runs them from there).
+            foreach (var tool in new[] { "npm", "npx" })
+                if (Which(tool) is { } path)
+                    File.CreateSymbolicLink(Path.Combine(bin, tool), path);
         }
 
         var cloudPort = FreePort();
         CloudUrl = $"http://127.0.0.1:{cloudPort}";
-        Start("stubs/CloudStandIn", "CloudStandIn.dll", $"--urls={CloudUrl}");
+        Start("stubs/CloudStandIn", "CloudStandIn.dll", [$"--urls={CloudUrl}", $"--CloudStandIn:GitRoot={Path.Combine(Home, "git-remotes")}",
+            .. CloudSettings.Select(s => $"--{s.Key}={s.Value}")]);
         await WaitForAsync(CloudUrl + "/stand-in/state");
 
         var localPort = FreePort();
         LocalUrl = $"http://127.0.0.1:{localPort}";
-        var args = new List<string> { $"--urls={LocalUrl}", $"--LocalAppConfiguration:CloudApiUrl={CloudUrl}" };
+        var args = new List<string>
+        {
+            $"--urls={LocalUrl}", $"--LocalAppConfiguration:CloudApiUrl={CloudUrl}",
+            $"--LocalAppConfiguration:GiteaHostUrl={CloudUrl}/git",
+            $"--LocalAppConfiguration:SupabaseApiUrl={CloudUrl}/supabase",
+            $"--LocalAppConfiguration:AzureManagementUrl={CloudUrl}/arm",
+            $"--LocalAppConfiguration:AzureAuthorityUrl={CloudUrl}/login",
+            $"--LocalAppConfiguration:NugetSearchUrl={CloudUrl}/nuget/query",
+            // The stand-in's Supabase projects are healthy at once; nothing needs to settle.
+            "--LocalAppConfiguration:SupabaseHealthySettleSeconds=0",
+        };
         args.AddRange(LocalSettings.Select(s => $"--{s.Key}={s.Value}"));
         Start("006_AppLocal", "App.Local.dll", args.ToArray());
         await WaitForAsync(LocalUrl + "/api/invoke", HttpStatusCode.BadRequest);
@@ -89,6 +107,7 @@ public sealed class LocalStack : IAsyncLifetime
             try { process.Kill(entireProcessTree: true); process.WaitForExit(5000); } catch (InvalidOperationException) { }
         }
         Http.Dispose();
+        try { Directory.Delete(Home, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         return Task.CompletedTask;
     }
 

@@ -1,0 +1,7 @@
+namespace Contracts.Domain.Enums;
+
+public enum GreetingTone
+{
+    Friendly,
+    Formal
+}
