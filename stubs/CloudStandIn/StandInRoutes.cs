@@ -9,10 +9,12 @@ public static partial class StandInRoutes
         MapSupabase(app, store);
         MapArm(app, store);
         MapNuget(app, store);
+        MapShadcn(app, store);
     }
 
     static partial void MapGit(WebApplication app, CloudStore store);
     static partial void MapSupabase(WebApplication app, CloudStore store);
     static partial void MapArm(WebApplication app, CloudStore store);
     static partial void MapNuget(WebApplication app, CloudStore store);
+    static partial void MapShadcn(WebApplication app, CloudStore store);
 }

@@ -383,6 +383,41 @@ public partial class CodingJobsTests : IClassFixture<CodingStack>
         Assert.Equal("Conflicts: brief.txt already exist in data.", second["Message"]!.ToString());
     }
 
+    [Fact]
+    public async Task Shadcn_SearchesViewsAndAddsComponentsFromTheRegistry()
+    {
+        // A react-app of its own from the starter kit, with what the kit lacks for shadcn: components.json and "@/*".
+        var app = Path.Combine(_stack.Home, "rIDE", "Projects", "ui-kit", "react-app");
+        Directory.CreateDirectory(app);
+        foreach (var file in new[] { "package.json", "tsconfig.json" })
+            File.Copy(Path.Combine(LocalStack.RepoRoot, "006_AppLocal", "StarterKits", "web", "react-app", file), Path.Combine(app, file));
+        var tsconfig = JsonNode.Parse(File.ReadAllText(Path.Combine(app, "tsconfig.json")))!;
+        tsconfig["compilerOptions"]!["paths"] = new JsonObject { ["@/*"] = new JsonArray("./src/*") };
+        File.WriteAllText(Path.Combine(app, "tsconfig.json"), tsconfig.ToJsonString());
+        File.WriteAllText(Path.Combine(app, "components.json"), """
+            {"style":"new-york","rsc":false,"tsx":true,"tailwind":{"config":"","css":"src/index.css","baseColor":"neutral","cssVariables":true},
+             "aliases":{"components":"@/components","utils":"@/lib/utils","ui":"@/components/ui","lib":"@/lib","hooks":"@/hooks"}}
+            """);
+        Task<JsonNode> Shadcn(string operation, string? query, params string[] components) =>
+            Coding("Shadcn", new { ProjectName = "ui-kit", Operation = operation, Query = query, Components = components });
+        var card = JsonNode.Parse(File.ReadAllText(Path.Combine(LocalStack.RepoRoot, "stubs", "CloudStandIn", "shadcn", "items", "card.json")))!;
+        var cardSource = card["files"]![0]!["content"]!.ToString();
+
+        var search = await Shadcn("Search", "card");
+        var view = await Shadcn("View", null, "card");
+        var add = await Shadcn("Add", null, "card");
+
+        Assert.True(search["Success"]!.GetValue<bool>(), search.ToJsonString());
+        var hits = JsonNode.Parse(search["Output"]!.ToString())!["items"]!.AsArray().Select(i => i!["name"]!.ToString());
+        Assert.DoesNotContain("button", hits);
+        Assert.Contains("card", hits);
+        Assert.Equal(cardSource, JsonNode.Parse(view["Output"]!.ToString())![0]!["files"]![0]!["content"]!.ToString());
+        Assert.True(add["Success"]!.GetValue<bool>(), add.ToJsonString());
+        Assert.Equal(cardSource, File.ReadAllText(Path.Combine(app, "src", "components", "ui", "card.tsx")));
+        Assert.True(File.Exists(Path.Combine(app, "src", "lib", "utils.ts")));
+        Assert.Contains("\"clsx\"", File.ReadAllText(Path.Combine(app, "package.json")));
+    }
+
     [Theory]
     [InlineData("ReadFile")]
     [InlineData("UpdateFile")]

@@ -16,4 +16,5 @@ public class LocalAppConfiguration
     public int SupabaseHealthySettleSeconds { get; set; } = 60;
     public string NpmRegistryUrl { get; set; } = "https://registry.npmjs.org";
     public string NugetSearchUrl { get; set; } = "https://azuresearch-usnc.nuget.org/query";
+    public string ShadcnRegistryUrl { get; set; } = "https://ui.shadcn.com/r";
 }

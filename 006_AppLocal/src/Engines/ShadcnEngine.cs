@@ -17,10 +17,12 @@ public class ShadcnEngine
     private static readonly Regex UnsafeQueryChars = new("[^A-Za-z0-9 @/_.-]", RegexOptions.Compiled);
 
     private readonly NodeProcessAccessor _nodeProcessAccessor;
+    private readonly LocalAppConfiguration _config;
 
-    public ShadcnEngine(NodeProcessAccessor nodeProcessAccessor)
+    public ShadcnEngine(NodeProcessAccessor nodeProcessAccessor, LocalAppConfiguration config)
     {
         _nodeProcessAccessor = nodeProcessAccessor;
+        _config = config;
     }
 
     public Task<ShadcnToolResultDto> SearchAsync(string reactProjectRoot, ShadcnToolRequestDto request)
@@ -83,7 +85,12 @@ public class ShadcnEngine
         }
 
         using var cts = new CancellationTokenSource(CommandTimeout);
-        var env = new Dictionary<string, string> { ["CI"] = "1", ["FORCE_COLOR"] = "0", ["NO_COLOR"] = "1" };
+        // FORCE_COLOR=0 alone turns colour off (with NO_COLOR too, Node warns on stderr); the CLI reads its registry's
+        // base address from REGISTRY_URL.
+        var env = new Dictionary<string, string>
+        {
+            ["CI"] = "1", ["FORCE_COLOR"] = "0", ["REGISTRY_URL"] = _config.ShadcnRegistryUrl.TrimEnd('/')
+        };
         var (success, stdout, stderr) = await _nodeProcessAccessor.RunNpxCommandAsync(reactProjectRoot, arguments, cts.Token, env);
 
         var output = StripAnsi(stdout).Trim();

@@ -61,6 +61,7 @@ public sealed class LocalStack : IAsyncLifetime
             $"--LocalAppConfiguration:AzureManagementUrl={CloudUrl}/arm",
             $"--LocalAppConfiguration:AzureAuthorityUrl={CloudUrl}/login",
             $"--LocalAppConfiguration:NugetSearchUrl={CloudUrl}/nuget/query",
+            $"--LocalAppConfiguration:ShadcnRegistryUrl={CloudUrl}/shadcn",
             // The stand-in's Supabase projects are healthy at once; nothing needs to settle.
             "--LocalAppConfiguration:SupabaseHealthySettleSeconds=0",
         };
