@@ -64,7 +64,7 @@ public sealed partial class CloudHandlers
             return new JsonObject { ["Success"] = true, ["Message"] = null, ["RepositoryChangesMerged"] = merged };
         });
 
-        _methods["ThreadRunnerManager.CreateThread"] = (p, _) => _store.Write(() =>
+        _methods["ThreadRunnerManager.CreateThread"] = (p, userId) => _store.Write(() =>
         {
             Project(p["ProjectId"]);
             var threadId = Guid.NewGuid().ToString();
@@ -76,7 +76,9 @@ public sealed partial class CloudHandlers
                 ["TaskId"] = p["TaskId"]?.ToString(),
                 ["Messages"] = new JsonArray(),
             });
-            return new JsonObject { ["Success"] = true, ["Message"] = null, ["ThreadId"] = threadId, ["IsOutOfTokens"] = false };
+            // AI usage is billing: a user is out of tokens unless a test's own call granted some (/stand-in/token-grants).
+            var outOfTokens = _store.Root["TokenGrants"]?[userId] is null;
+            return new JsonObject { ["Success"] = true, ["Message"] = null, ["ThreadId"] = threadId, ["IsOutOfTokens"] = outOfTokens };
         });
 
         _methods["ThreadRunnerManager.AppendSystemMessage"] = (p, _) => _store.Write(() =>

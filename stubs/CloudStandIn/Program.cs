@@ -65,6 +65,10 @@ app.MapPost("/api/invoke", async (HttpContext context) =>
 // The other services the stand-in plays (git remotes, Supabase, Azure Resource Manager), each in a file of its own.
 StandInRoutes.Map(app, store);
 
+// Billing plays unpaid: only a test's own call grants a user AI tokens.
+app.MapPost("/stand-in/token-grants/{userId}", (string userId) =>
+    store.Write(() => { ((JsonObject)(store.Root["TokenGrants"] ??= new JsonObject()))[userId] = true; return Results.Ok(); }));
+
 // What the stand-in holds, for whoever checks a run.
 app.MapGet("/stand-in/state", () => Results.Text(store.Root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "application/json"));
 

@@ -10,6 +10,7 @@ public static partial class StandInRoutes
         MapArm(app, store);
         MapNuget(app, store);
         MapShadcn(app, store);
+        MapNpm(app, store);
     }
 
     static partial void MapGit(WebApplication app, CloudStore store);
@@ -17,4 +18,5 @@ public static partial class StandInRoutes
     static partial void MapArm(WebApplication app, CloudStore store);
     static partial void MapNuget(WebApplication app, CloudStore store);
     static partial void MapShadcn(WebApplication app, CloudStore store);
+    static partial void MapNpm(WebApplication app, CloudStore store);
 }

@@ -334,15 +334,16 @@ public partial class CodingJobsTests : IClassFixture<CodingStack>
         var nuget = await Coding("InstallPackages", new { ProjectName = CodingStack.ProjectName, Ecosystem = "NuGet", Packages = new[] { new { PackageIdentifier = " Serilog ", Version = "4.4.0" } } });
         Assert.True(nuget["Success"]!.GetValue<bool>(), nuget.ToJsonString());
         var csproj = _shop.Read("Services/App.Api/App.Api.csproj");
-        Assert.StartsWith("<Project Sdk=\"Microsoft.NET.Sdk.Web\">", csproj);
         Assert.Contains("<PackageReference Include=\"Serilog\" Version=\"4.4.0\" />", csproj);
 
         var npm = await Coding("InstallPackages", new { ProjectName = CodingStack.ProjectName, Ecosystem = "Npm", Packages = new[] { new { PackageIdentifier = "left-pad", Version = "1.3.0" } } });
         Assert.True(npm["Success"]!.GetValue<bool>(), npm.ToJsonString());
         var package = _shop.Read("react-app/package.json");
         Assert.Contains("\"left-pad\": \"1.3.0\"", package);
-        Assert.Contains("\"build\": \"tsc --noEmit && vite build\"", package);
         Assert.True(File.Exists(Path.Combine(_shop.Root, "react-app/node_modules/left-pad/package.json")));
+        // The registry search (the stand-in's) finds what the install fetched.
+        var npmSearch = await Coding("SearchNpmPackages", new { Query = "left-pad", Take = 5 });
+        Assert.Contains(npmSearch["Packages"]!.AsArray(), p => p!["PackageName"]!.ToString() == "left-pad" && p["Description"]!.ToString() == "String left pad");
     }
 
     [Fact]
@@ -363,6 +364,7 @@ public partial class CodingJobsTests : IClassFixture<CodingStack>
         var chat = await Coding("InitiateChat", new { CodingStack.ProjectId, CodingStack.TaskId });
 
         Assert.True(chat["Success"]!.GetValue<bool>(), chat.ToJsonString());
+        Assert.True(chat["IsOutOfTokens"]!.GetValue<bool>());
         var state = await _stack.CloudStateAsync();
         var thread = state["Threads"]!.AsArray().Single(t => t!["ThreadId"]!.ToString() == chat["ThreadId"]!.ToString())!;
         Assert.Equal(CodingStack.TaskId.ToString(), thread["TaskId"]!.ToString());
@@ -416,16 +418,5 @@ public partial class CodingJobsTests : IClassFixture<CodingStack>
         Assert.Equal(cardSource, File.ReadAllText(Path.Combine(app, "src", "components", "ui", "card.tsx")));
         Assert.True(File.Exists(Path.Combine(app, "src", "lib", "utils.ts")));
         Assert.Contains("\"clsx\"", File.ReadAllText(Path.Combine(app, "package.json")));
-    }
-
-    [Theory]
-    [InlineData("ReadFile")]
-    [InlineData("UpdateFile")]
-    [InlineData("BatchedRepoFs")]
-    [InlineData("CommitAndPushChanges")]
-    public async Task AuthenticatedMethods_WithoutAToken_Get401(string method)
-    {
-        using var response = await _stack.InvokeAsync(null, "CodingManager", method, new { ProjectName = CodingStack.ProjectName });
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 }

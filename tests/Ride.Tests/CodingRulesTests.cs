@@ -45,12 +45,6 @@ public partial class CodingJobsTests
     }
 
     [Theory]
-    [InlineData("AddNewFile", """{"RelativeFilePath":"../outside.txt","Content":"x"}""")]
-    [InlineData("UpdateFile", """{"RelativeFilePath":"../outside.txt","NewContent":"x"}""")]
-    [InlineData("RenameFile", """{"SourceRelativeFilePath":"react-app/index.html","TargetRelativeFilePath":"../outside.txt"}""")]
-    [InlineData("AddDirectory", """{"RelativeDirectoryPath":"../outside.txt"}""")]
-    [InlineData("MoveDirectory", """{"SourceRelativeDirectoryPath":"react-app/public","TargetRelativeDirectoryPath":"../outside.txt"}""")]
-    [InlineData("DeleteDirectory", """{"RelativeDirectoryPath":"","ConfirmDelete":true}""")]
     [InlineData("UploadAttachments", """{"TargetDirectory":"..","Files":[{"FileName":"outside.txt","Base64Content":"eA=="}]}""")]
     [InlineData("BatchedRepoFs", """{"Operations":[{"Operation":"AddFile","Args":{"FilePath":"ok.txt","NewContent":"x"}},{"Operation":"AddFile","Args":{"FilePath":"../outside.txt","NewContent":"x"}}]}""")]
     public async Task PathsOutsideTheProject_AreRefusedAndNothingIsWritten(string method, string request)

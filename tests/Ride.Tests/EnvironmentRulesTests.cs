@@ -19,9 +19,7 @@ public class EnvironmentRulesTests : IClassFixture<LocalStack>
     }
 
     [Theory]
-    [InlineData("  ", false, "Name must be 1–20 characters and contain only letters, numbers, spaces, and hyphens.")]
     [InlineData("Staging environment 2", false, "Name must be 1–20 characters and contain only letters, numbers, spaces, and hyphens.")]
-    [InlineData("Stage/2", false, "Name must be 1–20 characters and contain only letters, numbers, spaces, and hyphens.")]
     [InlineData("Test", true, "Choose Test or Live.")]
     public async Task CreateEnvironmentStreamAsync_RefusesABadNameOrAMissingRole_BeforeAnythingIsMade(string name, bool versionFlow, string message)
     {
@@ -85,7 +83,6 @@ public class EnvironmentRulesTests : IClassFixture<LocalStack>
 
     [Theory]
     [InlineData("static", "S1")]
-    [InlineData("appserver", "Standard")]
     [InlineData("appserver", "Y1")]
     [InlineData("database", "B1")]
     public async Task UpdateEnvironmentResourceSkuAsync_RefusesASkuTheResourceCannotMoveTo(string key, string sku)

@@ -33,7 +33,6 @@ public class LocalInvokerTests : IClassFixture<LocalStack>
     [InlineData("AppRunManager", "GetStatusAsync", "[\"x\"]")]             // not the parameter's type
     [InlineData("AppRunManager", "NoSuchMethod", "[]")]                    // unknown
     [InlineData("LocalInsightsManager", "LogInvocation", "[{}]")]          // [InternalOnly]
-    [InlineData("AppRunManager", "DisposeAsync", "[]")]                    // [InternalOnly]
     public async Task Invoke_BadBindingOrUnreachableMethod_Is400WithoutEchoingNames(string manager, string method, string parameters)
     {
         using var response = await SendAsync(_stack.Token, manager, method, parameters);

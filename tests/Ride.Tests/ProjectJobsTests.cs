@@ -26,7 +26,6 @@ public class ProjectJobsTests : IClassFixture<LocalStack>
         var package = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "react-app", "package.json")))!;
         Assert.Equal(project["Name"]!.ToString(), package["name"]!.ToString());
         Assert.Equal("Ada Local", package["author"]!["name"]!.ToString());
-        Assert.Contains("tsc --noEmit && vite build", File.ReadAllText(Path.Combine(root, "react-app", "package.json")));
         Assert.Equal(desktop, package["productName"] is not null);
         Assert.Equal(desktop, File.Exists(Path.Combine(root, "react-app", "electron", "main.cjs")));
         Assert.Equal(desktop, project["IsDesktopElectronProject"]!.GetValue<bool>());

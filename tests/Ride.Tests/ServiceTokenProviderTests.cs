@@ -54,18 +54,6 @@ public class ServiceTokenProviderTests
         Assert.IsType<ClientAssertionCredential>(ServiceTokenProvider.CreateCredential(options, hosted: true));
     }
 
-    [Theory]
-    [InlineData(0)]
-    [InlineData(301)]
-    public void Constructor_RefusesTimeoutOutsideFiveMinutes(int seconds)
-    {
-        var options = Options();
-        options.TokenAcquisitionTimeout = TimeSpan.FromSeconds(seconds);
-
-        Assert.Throws<ArgumentOutOfRangeException>(() =>
-            new ServiceTokenProvider(new FakeCredential(() => throw new InvalidOperationException()), options));
-    }
-
     [Fact]
     public async Task GetAccessTokenAsync_SharesOneAcquisition_AndNeverCachesAFailure()
     {

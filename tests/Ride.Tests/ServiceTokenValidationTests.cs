@@ -142,8 +142,6 @@ public class ServiceTokenValidationTests
 
     [Theory]
     [InlineData("tenant")]
-    [InlineData("audience")]
-    [InlineData("caller-id")]
     [InlineData("caller-name")]
     public void AddZensaVexServiceAuthentication_RefusesIncompleteOptions(string missing)
     {

@@ -8,7 +8,6 @@ public class BatchedRepoFsToolArgsDto
     /// EditFile/ReplaceFile: a unified diff applied to the current content when NewContent is absent.
     /// </summary>
     public string? UnifiedDiff { get; set; }
-    public string? Explanation { get; set; }
     public string? SourceFilePath { get; set; }
     public string? TargetFilePath { get; set; }
     public string? DirectoryPath { get; set; }

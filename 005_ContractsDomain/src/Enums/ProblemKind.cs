@@ -19,7 +19,7 @@ public enum ProblemKind
     /// <summary>Guidance on a manual / ambiguous in-app process the user has to
     /// step through (e.g. sign-up confirmation emails).</summary>
     Process,
-    BackendRuntimeError,
+    BackendRuntimeError = Runtime,
     BuildError = Build,
     RuntimeError = Runtime,
     SetupRequired = Setup

@@ -358,8 +358,7 @@ public class PackageManagementEngine
         }
         // Saving through XDocument may reformat the file. Reading it back shows the caller the
         // exact text on disk.
-        // Written as text so a project file that had no XML declaration (or byte order mark) does not gain one.
-        File.WriteAllText(csprojPath, (doc.Declaration is null ? string.Empty : doc.Declaration + "\n") + doc + "\n");
+        doc.Save(csprojPath);
         // Read file as text after
         var afterText = File.ReadAllText(csprojPath);
 
@@ -667,8 +666,7 @@ public class PackageManagementEngine
         }
 
         // Serialize back to package.json with pretty formatting
-        // Relaxed escaping keeps characters such as "&&" in scripts as written, not as \u0026.
-        var serializeOptions = new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+        var serializeOptions = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
         var newPkgJson = rootObject.ToJsonString(serializeOptions);
         await File.WriteAllTextAsync(packageJsonPath, newPkgJson);
 

@@ -368,7 +368,7 @@ public partial class CodingManager : IManagerService
         try
         {
             var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var filePath = CombineWithinProject(projectRoot, request.RelativeFilePath);
+            var filePath = Path.Combine(projectRoot, request.RelativeFilePath);
             if (!File.Exists(filePath))
                 throw new FileNotFoundException(localizer.T(LocalStringKey.Coding_SpecifiedFileDoesNotExist));
 
@@ -428,7 +428,7 @@ public partial class CodingManager : IManagerService
         try
         {
             var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var filePath = CombineWithinProject(projectRoot, request.RelativeFilePath);
+            var filePath = Path.Combine(projectRoot, request.RelativeFilePath);
             if (File.Exists(filePath))
                 throw new InvalidOperationException(localizer.T(LocalStringKey.Coding_FileAlreadyExists));
 

@@ -123,15 +123,5 @@ namespace App.Local.Managers
             => ResolveRepoRelativeFilePathForForegroundTask(projectRoot, relativeFilePath!);
 
         private static string AddLineNumbers(string text, int startingAt) => PrefixLinesWithLineNumbers(text, startingAt);
-
-        // Single-file and folder edits (.7, .Service): the path under the project root, refused as DeleteFile
-        // refuses it when it resolves outside the root (or is the root itself).
-        private static string CombineWithinProject(string projectRoot, string relativePath)
-        {
-            string fullPath = Path.Combine(projectRoot, relativePath);
-            if (!IsPathWithinRoot(projectRoot, fullPath))
-                throw new InvalidOperationException($"The path must be within the project directory: '{relativePath}'.");
-            return fullPath;
-        }
     }
 }

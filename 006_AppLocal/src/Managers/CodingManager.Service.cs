@@ -38,8 +38,8 @@ namespace App.Local.Managers
             try
             {
                 var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var sourcePath = CombineWithinProject(root, request.SourceRelativeFilePath);
-                var targetPath = CombineWithinProject(root, request.TargetRelativeFilePath);
+                var sourcePath = Path.Combine(root, request.SourceRelativeFilePath);
+                var targetPath = Path.Combine(root, request.TargetRelativeFilePath);
 
                 if (IsGeneratedTsFile(request.SourceRelativeFilePath) || IsGeneratedTsFile(request.TargetRelativeFilePath))
                 {
@@ -108,8 +108,8 @@ namespace App.Local.Managers
             try
             {
                 var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var sourcePath = CombineWithinProject(root, request.SourceRelativeFilePath);
-                var targetPath = CombineWithinProject(root, request.TargetRelativeFilePath);
+                var sourcePath = Path.Combine(root, request.SourceRelativeFilePath);
+                var targetPath = Path.Combine(root, request.TargetRelativeFilePath);
 
                 if (IsGeneratedTsFile(request.SourceRelativeFilePath) || IsGeneratedTsFile(request.TargetRelativeFilePath))
                 {
@@ -173,9 +173,9 @@ namespace App.Local.Managers
         {
             var localizer = await _localizerFactory.CreateAsync();
             var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
+            var dirPath = Path.Combine(root, request.RelativeDirectoryPath);
             try
             {
-                var dirPath = CombineWithinProject(root, request.RelativeDirectoryPath);
                 if (Directory.Exists(dirPath))
                 {
                     return new OperationResultDto
@@ -213,9 +213,9 @@ namespace App.Local.Managers
         {
             var localizer = await _localizerFactory.CreateAsync();
             var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
+            var dirPath = Path.Combine(root, request.RelativeDirectoryPath);
             try
             {
-                var dirPath = CombineWithinProject(root, request.RelativeDirectoryPath);
                 if (!Directory.Exists(dirPath))
                 {
                     return new OperationResultDto
@@ -263,10 +263,10 @@ namespace App.Local.Managers
         {
             var localizer = await _localizerFactory.CreateAsync();
             var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
+            var sourcePath = Path.Combine(root, request.SourceRelativeDirectoryPath);
+            var targetPath = Path.Combine(root, request.TargetRelativeDirectoryPath);
             try
             {
-                var sourcePath = CombineWithinProject(root, request.SourceRelativeDirectoryPath);
-                var targetPath = CombineWithinProject(root, request.TargetRelativeDirectoryPath);
                 if (!Directory.Exists(sourcePath))
                 {
                     return new OperationResultDto

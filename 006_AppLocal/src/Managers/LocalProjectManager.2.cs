@@ -182,7 +182,7 @@ namespace App.Local.Managers
                         author["url"] = "https://www.zensavex.example";
                         packageJson["author"] = author;
                         await File.WriteAllTextAsync(packageJsonPath,
-                            packageJson.ToJsonString(new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+                            packageJson.ToJsonString(new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true }));
                     }
                 }
             }
@@ -204,7 +204,7 @@ namespace App.Local.Managers
                         // which gets an empty string.
                         manifestJson["description"] = dto.ProjectDescription;
                         await File.WriteAllTextAsync(manifestPath,
-                            manifestJson.ToJsonString(new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+                            manifestJson.ToJsonString(new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true }));
                     }
                 }
             }

@@ -119,8 +119,8 @@ namespace App.Local.Managers
                     request.EnvironmentName?.Trim())
                 : null;
             // The runner drives the local setup stream and is given the finish-wait call and the
-            // recovery message. The finish-wait lambda dereferences operationId with the
-            // null-forgiving operator, so it must only be invoked when operationId has a value.
+            // recovery message. Outside version flow there is no operation, so nothing is
+            // finished.
             await foreach (var progress in ProvisioningOperationRunner.RunAsync(
                 requireRecovery => CreateEnvironmentOperationStreamAsync(
                     request,
@@ -132,7 +132,7 @@ namespace App.Local.Managers
                     new FinishVersionEnvironmentProvisioningWaitRequestDto
                     {
                         ProjectId = request.ProjectId,
-                        OperationId = operationId!.Value
+                        OperationId = operationId.Value
                     }),
                 needsRecoveryMessage))
             {

@@ -62,6 +62,7 @@ public sealed class LocalStack : IAsyncLifetime
             $"--LocalAppConfiguration:AzureAuthorityUrl={CloudUrl}/login",
             $"--LocalAppConfiguration:NugetSearchUrl={CloudUrl}/nuget/query",
             $"--LocalAppConfiguration:ShadcnRegistryUrl={CloudUrl}/shadcn",
+            $"--LocalAppConfiguration:NpmRegistryUrl={CloudUrl}/npm",
             // The stand-in's Supabase projects are healthy at once; nothing needs to settle.
             "--LocalAppConfiguration:SupabaseHealthySettleSeconds=0",
         };
