@@ -130,12 +130,13 @@ public sealed partial class CloudHandlers
             var status = run["Status"]!.ToString();
             if (status is "queued" or "running")
             {
-                run["Status"] = status == "queued" ? "running" : "success";
+                // The build succeeds when the commit it was asked for is in the project's repository.
+                run["Status"] = status == "queued" ? "running" : (CommitInRepository(project, run["CommitSha"]?.ToString()) ? "success" : "failure");
                 if (status == "running")
                 {
                     run["FinishedUtc"] = DateTime.UtcNow.ToString("O");
                     var environment = FindEnv(project, run["EnvironmentName"]?.ToString());
-                    if (environment is not null && !string.IsNullOrWhiteSpace(run["CommitSha"]?.ToString()))
+                    if (run["Status"]!.ToString() == "success" && environment is not null && !string.IsNullOrWhiteSpace(run["CommitSha"]?.ToString()))
                         environment["CommitSha"] = run["CommitSha"]!.ToString();
                 }
             }
@@ -316,4 +317,11 @@ public sealed partial class CloudHandlers
     // The tier as the caller sent it (a name, or its number when the enum names none); the server's own when none.
     private static string SizeSlug(JsonNode? tier) =>
         string.IsNullOrWhiteSpace(tier?.ToString()) ? "standard" : "tier-" + tier.ToString().ToLowerInvariant();
+
+    private static bool CommitInRepository(JsonObject project, string? commitSha)
+    {
+        var repository = GitRemotes.PathOf(project["GiteaRepoOwner"]?.ToString() ?? string.Empty, project["GiteaRepoName"]?.ToString() ?? string.Empty);
+        return Directory.Exists(repository)
+               && RemoteGit(repository, "cat-file", "-e", (string.IsNullOrWhiteSpace(commitSha) ? "main" : commitSha) + "^{commit}").Code == 0;
+    }
 }

@@ -51,7 +51,7 @@ public sealed partial class CloudHandlers
     partial void AddIdeationMethods();
     partial void AddGitMethods();
 
-    public JsonNode? Invoke(string name, JsonNode parameter, string userId, bool skipLogging) =>
+    public JsonNode? Invoke(string name, JsonNode parameter, string userId) =>
         _methods.TryGetValue(name, out var method) ? method(parameter, userId) : throw new KeyNotFoundException(name);
 
     private JsonObject Project(JsonNode? id) =>

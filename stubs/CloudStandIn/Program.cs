@@ -49,7 +49,7 @@ app.MapPost("/api/invoke", async (HttpContext context) =>
     var userId = validation.ClaimsIdentity.FindFirst("sub")?.Value ?? string.Empty;
     try
     {
-        var result = handlers.Invoke($"{manager}.{method}", parameter, userId, context.Request.Headers["X-RIDE-LOG-SKIP"] == "true");
+        var result = handlers.Invoke($"{manager}.{method}", parameter, userId);
         return Results.Text(result?.ToJsonString() ?? "null", "application/json");
     }
     catch (CloudUserException ex)

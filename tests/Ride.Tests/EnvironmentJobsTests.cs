@@ -141,16 +141,17 @@ public class EnvironmentJobsTests : IClassFixture<LocalStack>
     public async Task DeployEnvironmentProgressOverAnnotatedPushAsync_FollowsTheRunFromTheQueueToSuccess()
     {
         var project = await EnvironmentKit.ProjectWithEnvironmentAsync(_stack, "Deploy Shop", "ZensaVexCloud");
+        var pushed = LocalStack.Run("git", "rev-parse HEAD", Path.Combine(_stack.Home, "rIDE", "Projects", project["Name"]!.ToString())).Trim();
 
         var progress = await EnvironmentKit.StreamAsync(_stack, "DeployEnvironmentProgressOverAnnotatedPushAsync",
-            new { ProjectId = project["Id"], EnvironmentName = "Staging", TaskId = Guid.NewGuid(), ExpectedCommitSha = "c0ffee1", RequestId = "deploy-1" });
+            new { ProjectId = project["Id"], EnvironmentName = "Staging", TaskId = Guid.NewGuid(), ExpectedCommitSha = pushed, RequestId = "deploy-1" });
 
         EnvironmentKit.AssertSucceeded(progress);
         var stepNames = progress.Select(p => p["Steps"]!.AsArray().Last()!["StepName"]!.ToString()).Distinct().ToList();
         Assert.Equal(["Starting deployment", "Deploying", "Waiting for a build machine"], stepNames);
         var state = await _stack.CloudStateAsync();
         Assert.Equal("success", state["DeploymentRuns"]!.AsArray().Last()!["Status"]!.ToString());
-        Assert.Equal("c0ffee1", EnvironmentKit.Environment(state, project, "Staging")["CommitSha"]!.ToString());
+        Assert.Equal(pushed, EnvironmentKit.Environment(state, project, "Staging")["CommitSha"]!.ToString());
     }
 
     [Fact]

@@ -13,7 +13,7 @@ namespace App.Local.Accessors;
 /// <summary>
 /// Per-user secrets kept on this machine, keyed by user id and a key name: the Windows Credential
 /// Manager on Windows, the login Keychain (through the <c>security</c> tool) on macOS, and on Linux,
-/// which takes the macOS path in this product, a JSON file under ~/.ride readable only by its owner.
+/// where no keychain is used, a JSON file under ~/.ride readable only by its owner.
 /// </summary>
 public static class SecureLocalStorage
 {
